@@ -1,0 +1,18 @@
+using OptikOS.Agent.Setup;
+using OptikOS.Agent.Tray;
+using Xunit;
+
+namespace OptikOS.Agent.Setup.Tests
+{
+    public class SozlesmeTestleri
+    {
+        [Fact]
+        public void SozlesmeMetni_GomuluMetniVerir()
+        {
+            var metin = Kurulum.SozlesmeMetni();
+
+            Assert.Contains("OptikOS Köprü", metin);
+            Assert.Contains(SozlesmeSurumu.Deger, metin);
+        }
+    }
+}
