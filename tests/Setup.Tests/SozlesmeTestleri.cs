@@ -2,6 +2,9 @@ using OptikOS.Agent.Setup;
 using OptikOS.Agent.Tray;
 using Xunit;
 
+// Testler ortam değişkenlerini ve geçici klasörü paylaşıyor: biri ötekiyle aynı anda koşmasın.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace OptikOS.Agent.Setup.Tests
 {
     public class SozlesmeTestleri
