@@ -57,7 +57,7 @@ namespace OptikOS.Agent.Setup.Tests
             return yol;
         }
 
-        private static string[] GeciciKlasorler() =>
+        internal static string[] GeciciKlasorler() =>
             Directory.GetDirectories(Path.GetTempPath(), "OptikOSKopru-kurulum-*");
 
         internal sealed class Ilerleme : IProgress<(long indi, long? toplam)>

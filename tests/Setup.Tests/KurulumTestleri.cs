@@ -46,7 +46,7 @@ namespace OptikOS.Agent.Setup.Tests
         public async Task Kur_KopruyuKurarKabuluYazarVeKopruyuAcar()
         {
             var hedef = Path.Combine(_klasor, "kopru");
-            var onceki = Directory.GetDirectories(Path.GetTempPath(), "OptikOSKopru-kurulum-*");
+            var onceki = IndirmeTestleri.GeciciKlasorler();
 
             Assert.Null(await IndirVeKur(hedef));
 
@@ -59,7 +59,7 @@ namespace OptikOS.Agent.Setup.Tests
             while (!File.Exists(Path.Combine(hedef, "kopru.log")) && saat.Elapsed < TimeSpan.FromSeconds(15))
                 Thread.Sleep(100);
             Assert.True(File.Exists(Path.Combine(hedef, "kopru.log")));
-            Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "OptikOSKopru-kurulum-*").Except(onceki));
+            Assert.Empty(IndirmeTestleri.GeciciKlasorler().Except(onceki));
         }
 
         [Fact]
