@@ -10,6 +10,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using OptikOS.Agent.Tray;
@@ -229,7 +230,8 @@ namespace OptikOS.Agent.Setup
                 return "Kurulum dosyası indirilmedi. Tekrar deneyin.";
             try
             {
-                var secenekler = _hedef == null ? "--silent" : "--silent --installto \"" + _hedef + "\"";
+                // Kapanış tırnağından önceki ters bölüler ikilenir; yoksa tırnağı kaçırırlar ("C:\Kopru\").
+                var secenekler = _hedef == null ? "--silent" : "--silent --installto \"" + Regex.Replace(_hedef, @"\\+$", "$0$0") + "\"";
                 using (var surec = Process.Start(new ProcessStartInfo(_indirilen, secenekler)
                     { UseShellExecute = false, CreateNoWindow = true }))
                 {
@@ -239,7 +241,8 @@ namespace OptikOS.Agent.Setup
                     if (surec.ExitCode != 0)
                         return string.Format("Kurulum tamamlanamadı (kod {0}). Bilgisayarı yeniden başlatıp tekrar deneyin.", surec.ExitCode);
                     KabuluBirak();
-                    KopruyuAc();
+                    try { KopruyuAc(); }
+                    catch (Win32Exception acilmadi) { return "Köprü kuruldu ama açılamadı: " + acilmadi.Message; }
                     return null;
                 }
             }
