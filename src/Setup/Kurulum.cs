@@ -167,8 +167,7 @@ namespace OptikOS.Agent.Setup
                     long inen = 0;
                     using (var durma = CancellationTokenSource.CreateLinkedTokenSource(iptal))
                     {
-                        var ds = durma.Token;
-                        using (ds.Register(paket.Dispose))
+                        using (durma.Token.Register(paket.Dispose))
                         using (var akis = await paket.Content.ReadAsStreamAsync().ConfigureAwait(false))
                         using (var yazilan = new FileStream(dosya, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
                         using (var ozet = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
