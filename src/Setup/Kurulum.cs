@@ -308,7 +308,7 @@ namespace OptikOS.Agent.Setup
                 UseProxy = true,
                 DefaultProxyCredentials = CredentialCache.DefaultCredentials,
             });
-            istemci.Timeout = TimeSpan.FromSeconds(60);
+            istemci.Timeout = DurmaSuresi;
             istemci.DefaultRequestHeaders.UserAgent.ParseAdd("OptikOS-Kopru-Setup");
             return istemci;
         }
