@@ -60,16 +60,16 @@ namespace OptikOS.Agent.Setup
 
         public Kurulum(string[] argumanlar)
         {
-            string dusen = null;
+            string verilen = null;
             for (int i = 0; i < argumanlar.Length - 1; i++)
             {
                 if (string.Equals(argumanlar[i], "--installto", StringComparison.OrdinalIgnoreCase))
                     _hedef = Path.GetFullPath(argumanlar[i + 1]);
                 else if (string.Equals(argumanlar[i], "--sunucu", StringComparison.OrdinalIgnoreCase))
-                    dusen = argumanlar[i + 1];
+                    verilen = argumanlar[i + 1];
             }
 
-            _sunucu = Adres(dusen)
+            _sunucu = Adres(verilen)
                 ?? Adres(Environment.GetEnvironmentVariable(SunucuDegiskeni))
                 ?? Adres(typeof(Kurulum).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
                     .FirstOrDefault(a => a.Key == GomuluSunucu)?.Value)
