@@ -261,10 +261,10 @@ namespace OptikOS.Agent.Setup
 
         private static void KabuluBirak()
         {
-            var ev = Environment.GetEnvironmentVariable(VeriDegiskeni);
-            var dizin = string.IsNullOrWhiteSpace(ev)
+            var ortamdaki = Environment.GetEnvironmentVariable(VeriDegiskeni);
+            var dizin = string.IsNullOrWhiteSpace(ortamdaki)
                 ? Path.Combine(YerelVeri, "OptikOS", "Kopru")
-                : Path.GetFullPath(ev.Trim());
+                : Path.GetFullPath(ortamdaki.Trim());
             Directory.CreateDirectory(dizin);
             File.WriteAllText(Path.Combine(dizin, KabulDosyasi),
                 SozlesmeSurumu.Deger + "\n"
